@@ -274,7 +274,7 @@ public partial class MainWindow : Window
 
     private void cancelCallBtn_Click(object sender, RoutedEventArgs e)
     {
-        var splbrequest = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Canceled };
+        var splbrequest = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Cancelled };
         var splbresponse = client.ChangeStatus(splbrequest);
         // Forgetting the last response makes the next send a fresh call, with car details cleared.
         lastResponse = null;
