@@ -32,14 +32,17 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+        Dispatcher.UnhandledException += Application_ThreadException;
+        AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
         // Relative to the working directory. Recordings are written and read under this path.
         Directory.CreateDirectory("Wav");
         LogMessage("Laukiama prisijungimo");
     }
 
-    void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
+    void Application_ThreadException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
         LogMessage(e.Exception.Message);
+        e.Handled = true;
     }
 
     private void UnhandledExceptionHandler(object sender, UnhandledExceptionEventArgs e)
@@ -272,23 +275,23 @@ public partial class MainWindow : Window
 
     }
 
-    private void cancelCallBtn_Click(object sender, RoutedEventArgs e)
+    private async void cancelCallBtn_Click(object sender, RoutedEventArgs e)
     {
         var splbrequest = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Cancelled };
-        var splbresponse = client.ChangeStatus(splbrequest);
+        var splbresponse = await client.ChangeStatus(splbrequest);
         // Forgetting the last response makes the next send a fresh call, with car details cleared.
         lastResponse = null;
         callIdTb.Text = "";
-        LogMessage("Statuso keitimas: " + splbresponse.Result);
+        LogMessage("Statuso keitimas: " + splbresponse);
     }
 
-    private void completeCallBtn_Click(object sender, RoutedEventArgs e)
+    private async void completeCallBtn_Click(object sender, RoutedEventArgs e)
     {
         var splbrequest = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Completed };
-        var splbresponse = client.ChangeStatus(splbrequest);
+        var splbresponse = await client.ChangeStatus(splbrequest);
         lastResponse = null;
         callIdTb.Text = "";
-        LogMessage("Statuso keitimas: " + splbresponse.Result);
+        LogMessage("Statuso keitimas: " + splbresponse);
     }
 
     private void IsOrderExisting_Checked(object sender, RoutedEventArgs e)
