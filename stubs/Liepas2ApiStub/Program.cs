@@ -30,7 +30,7 @@ namespace Liepas2ApiStub
             app.MapPost("/token", async (HttpRequest request) =>
             {
                 // The client sends the form as text/plain, so the raw body is parsed here.
-                var form = HttpUtility.ParseQueryString(await new StreamReader(request.Body).ReadToEndAsync());
+                var form = HttpUtility.ParseQueryString(await ReadText(request));
                 Session old = null;
                 bool granted = form["client_id"] == "Liepas2" && form["grant_type"] switch
                 {
@@ -134,7 +134,7 @@ namespace Liepas2ApiStub
 
             api.MapPost("/SynthesizerServiceExecution/{serviceCode}", async (string serviceCode, HttpRequest request) =>
             {
-                var synthesize = JsonConvert.DeserializeObject<SynthesizeRequest>(await new StreamReader(request.Body).ReadToEndAsync());
+                var synthesize = JsonConvert.DeserializeObject<SynthesizeRequest>(await ReadText(request));
                 if (string.IsNullOrEmpty(synthesize?.Text) || synthesize.Speed <= 0)
                 {
                     return Results.Text("Tekstas tuščias arba greitis ne didesnis už 0.", statusCode: 400);
@@ -144,7 +144,7 @@ namespace Liepas2ApiStub
 
             api.MapPut("/TaxiCallProcessor/Status", async (HttpRequest request) =>
             {
-                var change = JsonConvert.DeserializeObject<StatusChangeRequest>(await new StreamReader(request.Body).ReadToEndAsync());
+                var change = JsonConvert.DeserializeObject<StatusChangeRequest>(await ReadText(request));
                 if (!calls.ContainsKey(change.CallId))
                 {
                     return Results.Text($"Skambutis {change.CallId} nerastas.", statusCode: 404);
@@ -159,6 +159,8 @@ namespace Liepas2ApiStub
         private static IResult Json(object value, int statusCode = 200) =>
             Results.Content(JsonConvert.SerializeObject(value), "application/json", Encoding.UTF8, statusCode);
 
+        private static Task<string> ReadText(HttpRequest request) => new StreamReader(request.Body).ReadToEndAsync();
+
         private static string NewToken() => Guid.NewGuid().ToString("N");
 
         // Length of a RIFF/WAVE recording in seconds, from its fmt and data chunks; null when the
@@ -170,17 +172,19 @@ namespace Liepas2ApiStub
                 return null;
             }
             uint byteRate = 0;
-            for (long chunk = 12; chunk + 8 <= wave.Length; chunk += 8 + BitConverter.ToUInt32(wave, (int)chunk + 4) + (BitConverter.ToUInt32(wave, (int)chunk + 4) & 1))
+            for (long chunk = 12; chunk + 8 <= wave.Length;)
             {
                 string id = Encoding.ASCII.GetString(wave, (int)chunk, 4);
+                uint size = BitConverter.ToUInt32(wave, (int)chunk + 4);
                 if (id == "fmt " && chunk + 20 <= wave.Length)
                 {
                     byteRate = BitConverter.ToUInt32(wave, (int)chunk + 16);
                 }
                 else if (id == "data" && byteRate > 0)
                 {
-                    return (double)BitConverter.ToUInt32(wave, (int)chunk + 4) / byteRate;
+                    return (double)size / byteRate;
                 }
+                chunk += 8 + size + (size & 1);
             }
             return null;
         }
