@@ -34,9 +34,8 @@ namespace Liepas2ApiService
 
         public async Task LoginAsync()
         {
-            // The form body is built by hand. Only the password is URL-encoded, so the user name
-            // is sent exactly as given.
-            var response = await apiClient.PostAsync(apiUrl + "token", new StringContent($"grant_type=password&username={userName}&password={HttpUtility.UrlEncode(password)}&client_id=Liepas2")).ConfigureAwait(false);
+            // The form body is built by hand, so the user name and password are URL-encoded.
+            var response = await apiClient.PostAsync(apiUrl + "token", new StringContent($"grant_type=password&username={HttpUtility.UrlEncode(userName)}&password={HttpUtility.UrlEncode(password)}&client_id=Liepas2")).ConfigureAwait(false);
 			string content = await response.Content.ReadAsStringAsync();
 			loginData = JsonConvert.DeserializeObject<LoginData>(content);
 			// A failed sign-in still gives a JSON body, just without a token. The raw response is
@@ -60,7 +59,7 @@ namespace Liepas2ApiService
         {
             await ReloginIfNeededAsync();
 
-            MultipartFormDataContent multiFormContent = new MultipartFormDataContent();
+            using MultipartFormDataContent multiFormContent = new MultipartFormDataContent();
 
             // Call details go as a JSON part named "json" next to the audio part in the same
             // multipart body.
