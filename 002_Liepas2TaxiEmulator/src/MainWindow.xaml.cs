@@ -3,7 +3,7 @@ using NAudio.Wave;
 using Newtonsoft.Json;
 using System;
 using System.IO;
-using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -193,7 +193,7 @@ public partial class MainWindow : Window
         // the next request, and only if that response still needs a client reply.
         if (lastResponse.OrderData != null)
         {
-            await System.Threading.Tasks.Task.Delay(1 * 1000);
+            await Task.Delay(1 * 1000);
 
             var CarTypes = new[] { "Raudonas Prius", "Juoda Tojota Korola", "Žalias Leksus" };
             var NumberPlates = new[] { "K E B 256", "C D E 153", "L U A 987", "Z U R 051" };
