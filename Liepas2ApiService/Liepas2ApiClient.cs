@@ -67,10 +67,9 @@ namespace Liepas2ApiService
 
             multiFormContent.Add(jsonContent, "json");
 
-            HttpContent fileStreamContent = new StringContent("fileToUpload");
             // The file is opened with FileMode.Open, so a missing path throws before any request
             // is sent.
-            fileStreamContent = new StreamContent(new System.IO.FileStream(filePath, System.IO.FileMode.Open));
+            HttpContent fileStreamContent = new StreamContent(new System.IO.FileStream(filePath, System.IO.FileMode.Open));
             // The server reads the audio from the part named "fileToUpload". The file name sent is
             // the fileName argument, not the name taken from the path.
             fileStreamContent.Headers.ContentDisposition = new ContentDispositionHeaderValue("form-data") { Name = "fileToUpload", FileName = fileName };
