@@ -277,21 +277,21 @@ public partial class MainWindow : Window
 
     private async void cancelCallBtn_Click(object sender, RoutedEventArgs e)
     {
-        var splbrequest = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Cancelled };
-        var splbresponse = await client.ChangeStatus(splbrequest);
+        var request = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Cancelled };
+        var response = await client.ChangeStatus(request);
         // Forgetting the last response makes the next send a fresh call, with car details cleared.
         lastResponse = null;
         callIdTb.Text = "";
-        LogMessage("Statuso keitimas: " + splbresponse);
+        LogMessage("Statuso keitimas: " + response);
     }
 
     private async void completeCallBtn_Click(object sender, RoutedEventArgs e)
     {
-        var splbrequest = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Completed };
-        var splbresponse = await client.ChangeStatus(splbrequest);
+        var request = new StatusChangeRequest() { CallId = Convert.ToInt32(callIdTb.Text), Status = TaxiCallStatusEnum.Completed };
+        var response = await client.ChangeStatus(request);
         lastResponse = null;
         callIdTb.Text = "";
-        LogMessage("Statuso keitimas: " + splbresponse);
+        LogMessage("Statuso keitimas: " + response);
     }
 
     private void IsOrderExisting_Checked(object sender, RoutedEventArgs e)
