@@ -32,14 +32,14 @@ public partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
-        Dispatcher.UnhandledException += Application_ThreadException;
+        Dispatcher.UnhandledException += Dispatcher_UnhandledException;
         AppDomain.CurrentDomain.UnhandledException += UnhandledExceptionHandler;
         // Relative to the working directory. Recordings are written and read under this path.
         Directory.CreateDirectory("Wav");
         LogMessage("Laukiama prisijungimo");
     }
 
-    void Application_ThreadException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    void Dispatcher_UnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
     {
         LogMessage(e.Exception.Message);
         e.Handled = true;
@@ -172,7 +172,7 @@ public partial class MainWindow : Window
             IsCarFound = isCarFound,
             CarArrivalDateTime = carPickupDateTime,
             IsTaxiRevokingSuccessful = isRevokingSuccessful.IsChecked == true,
-            PhoneNumber = synthesizerPhoneNumber.Text
+            PhoneNumber = phoneNumberText.Text
         };
 
         LogMessage("Siunčimas garsas ir duomenys: " + JsonConvert.SerializeObject(request));
@@ -270,7 +270,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void UsernameText_Copy_TextChanged(object sender, TextChangedEventArgs e)
+    private void RequestText_TextChanged(object sender, TextChangedEventArgs e)
     {
 
     }
